@@ -1,7 +1,7 @@
 /*
  * Stand-in for VCECLB.dll, the library of the Imperx FrameLink Express Camera Link frame grabber,
  * with a Bobcat camera on its serial link. Not the vendor's SDK: only the functions that
- * src/talsalio/FlexPy.cs calls, written from those callers, so that FlexDll runs without the device.
+ * src/FlexDll/FlexDll/FlexPy.cs calls, written from those callers, so that FlexDll runs without the device.
  *
  * What the camera sees: VCECLB_CAMERA lists binary PGM files (P5) of one size, separated by ':';
  * maxval 255, 1023 or 4095 makes an 8-, 10- or 12-bit camera. Each frame, snapped or grabbed, is the

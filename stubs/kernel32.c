@@ -1,6 +1,6 @@
 /*
  * Stand-in for Windows' kernel32: only VirtualAlloc and VirtualFree, which ImageGrabber.getImage in
- * src/talsalio/FlexPy.cs uses for the raw frame. Built by the project (stubs/Stubs.targets) into
+ * src/FlexDll/FlexDll/FlexPy.cs uses for the raw frame. Built by the project (stubs/Stubs.targets) into
  * libkernel32.so, to which FlexDll.dll.config maps kernel32.dll under Mono.
  */
 #include <stdint.h>
