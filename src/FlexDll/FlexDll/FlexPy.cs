@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 
 using System.Drawing;
 using System.Drawing.Imaging;
-using System.Runtime.InteropServices;
 
 using System.Threading;
 
@@ -147,7 +146,7 @@ namespace FlexDll
 
 
         static bool m_Grab;
-        static byte port = (byte) 0;
+        static byte port = 0;
         static IntPtr hVCECLB;
 
         public ImageGrabber()
@@ -166,11 +165,9 @@ namespace FlexDll
 
         ~ImageGrabber()
         {
-            byte ch = (byte)0;
-
             m_prepared = false;
 
-            VCLCLBApi.VCECLB_ReleaseDMAAccessEx(hVCECLB, ch);
+            VCLCLBApi.VCECLB_ReleaseDMAAccessEx(hVCECLB, port);
             GC.SuppressFinalize(this);
 
         }
@@ -224,7 +221,7 @@ namespace FlexDll
         {
             VCECLB_Error ret = VCLCLBApi.VCECLB_StartGrabEx(hVCECLB, port, 0, _ref_calback, hVCECLB);
 
-            if (ret == 0)
+            if (ret == VCECLB_Error.VCECLB_Err_Success)
                 m_Grab = true;
             return ret;
 
@@ -243,25 +240,25 @@ namespace FlexDll
        
        
            
-        public System.Drawing.Bitmap getImage()
+        public Bitmap getImage()
         {
             Rectangle rc = new Rectangle(0, 0, (int)pRawPixelInfo.cameraData.Width, (int)pRawPixelInfo.cameraData.Height);
 
             UIntPtr dwAlignedFrameSize;
 
 
-            VCECLB_Error ret = VCLCLBApi.VCECLB_SnapEx(hVCECLB, port, (IntPtr)0, 0, (IntPtr)0, 0, (IntPtr)0, out dwAlignedFrameSize);
+            VCECLB_Error ret = VCLCLBApi.VCECLB_SnapEx(hVCECLB, port, IntPtr.Zero, 0, IntPtr.Zero, 0, IntPtr.Zero, out dwAlignedFrameSize);
 
-            IntPtr image_raw = VCLCLBApi.VirtualAlloc(new IntPtr(0), dwAlignedFrameSize, 
+            IntPtr image_raw = VCLCLBApi.VirtualAlloc(IntPtr.Zero, dwAlignedFrameSize, 
                 VCLCLBApi.AllocationType.COMMIT, VCLCLBApi.MemoryProtection.READWRITE);
 
             // snap image
-            ret = VCLCLBApi.VCECLB_SnapEx(hVCECLB, port, image_raw, dwAlignedFrameSize.ToUInt32(), (IntPtr)0, 0, (IntPtr)0, out dwAlignedFrameSize);
+            ret = VCLCLBApi.VCECLB_SnapEx(hVCECLB, port, image_raw, dwAlignedFrameSize.ToUInt32(), IntPtr.Zero, 0, IntPtr.Zero, out dwAlignedFrameSize);
             uint ubits;
 
             // check parameters
-            IntPtr ppixels = new IntPtr(0);
-            IntPtr pStride = new IntPtr(0);
+            IntPtr ppixels = IntPtr.Zero;
+            IntPtr pStride = IntPtr.Zero;
 
             ret = VCLCLBApi.VCECLB_UnpackRawPixelsEx(ref pRawPixelInfo, image_raw, ppixels, ref pStride, 
                 VCECLB_Output_Format.VCECLB_EX_FMT_8BIT , out ubits);
@@ -306,12 +303,12 @@ namespace FlexDll
                 bitmapData.Scan0, 
                 ref pStride1, VCECLB_Output_Format.VCECLB_EX_FMT_8BIT | VCFormat, out ubits);
 
-            VCLCLBApi.VirtualFree(image_raw, new UIntPtr(0), VCLCLBApi.FreeType.RELEASE);
+            VCLCLBApi.VirtualFree(image_raw, UIntPtr.Zero, VCLCLBApi.FreeType.RELEASE);
 
 
             pBitmap.UnlockBits(bitmapData);
             
-            return (ret == 0)?pBitmap:null; 
+            return (ret == VCECLB_Error.VCECLB_Err_Success)?pBitmap:null; 
 
 
         }
