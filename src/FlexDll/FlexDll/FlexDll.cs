@@ -85,7 +85,7 @@ namespace FlexDll
         //
         // Summary:
         //     An unknown error has occured.
-        VCECLB_Err_UnknownError = byte.MaxValue
+        VCECLB_Err_UnknownError = 255
     }
 
     [Flags]

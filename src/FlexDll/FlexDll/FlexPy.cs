@@ -183,9 +183,7 @@ namespace FlexDll
 
           
 
-            VCECLB_Error ret = VCLCLBApi.VCECLB_PrepareEx(hVCECLB, port, ref pRawPixelInfo.cameraData);
-
-            return ret;
+            return VCLCLBApi.VCECLB_PrepareEx(hVCECLB, port, ref pRawPixelInfo.cameraData);
         }
 
         public void SetCallBack(cbFuncType cb )
@@ -194,7 +192,7 @@ namespace FlexDll
         }
 
         
-        static private GrabHandler _ref_calback = new GrabHandler(grabberCallback);
+        static private GrabHandler _ref_callback = new GrabHandler(grabberCallback);
         static cbFuncType cbfunc = null;
 
         static VCECLB_RawPixelInfoEx pRawPixelInfo = new VCECLB_RawPixelInfoEx();
@@ -208,9 +206,8 @@ namespace FlexDll
                     {
                         cbfunc(frameInfo.lpRawBuffer, (int)frameInfo.bufferSize);
                     }
-                    catch(System.Exception ex)
+                    catch(System.Exception)
                     {
-                        String us = ex.Message;
                     }
 
                 }
@@ -219,7 +216,7 @@ namespace FlexDll
 
         public VCECLB_Error StartGrab()
         {
-            VCECLB_Error ret = VCLCLBApi.VCECLB_StartGrabEx(hVCECLB, port, 0, _ref_calback, hVCECLB);
+            VCECLB_Error ret = VCLCLBApi.VCECLB_StartGrabEx(hVCECLB, port, 0, _ref_callback, hVCECLB);
 
             if (ret == VCECLB_Error.VCECLB_Err_Success)
                 m_Grab = true;
@@ -571,7 +568,7 @@ namespace FlexDll
                 return hr;
             
             // reading camera size
-            Byte[] ReadImageHeight = {(byte)'R', 96, 0xb0 };
+            Byte[] ReadImageSize = {(byte)'R', 96, 0xb0 };
           
           // Prepare data structures
           
@@ -581,7 +578,7 @@ namespace FlexDll
             
           Byte[] buf;
 
-          if ((buf = ReadRegister(hVCECLB, port, ReadImageHeight)) != null)
+          if ((buf = ReadRegister(hVCECLB, port, ReadImageSize)) != null)
           {
               cameraData.Height = (uint)(buf[1]*256 + buf[2]);
               cameraData.Width = (uint)(buf[3]*256 + buf[4]);
